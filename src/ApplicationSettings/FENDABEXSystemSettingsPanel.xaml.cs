@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Communications;
-using Settings;
 using UIHelpers;
 using Utilities;
 
@@ -533,7 +532,7 @@ namespace ApplicationSettings
                             progress = 99;
                             this.updateWorker.ReportProgress(progress, string.Format("PLD update {0}%", progress));
                         }
-                        else if (stateInfo.State == SystemState.Boot)
+                        else if (stateInfo.State == SystemState.Booting)
                         {
                             if (!reconnected)
                             {

@@ -20,6 +20,13 @@ namespace ApplicationSettings
         {
             InitializeComponent();
 
+            // OkButton_Click and UpdateFilterControls read each frame ID back from the Tag as an
+            // int.
+            for (int fid = FENDABEXClient.FrameIdRange.Min; fid <= FENDABEXClient.FrameIdRange.Max; fid++)
+            {
+                this.filterPanel.Children.Add(new CheckBox { Content = fid.ToString(), Tag = fid, Margin = new Thickness(0, 0, 8, 4) });
+            }
+
             this.IsReadOnly = isReadOnly;
             // The transparent rectangle lies over the whole dialog, so when visible it takes the
             // mouse clicks and the controls beneath cannot be used.

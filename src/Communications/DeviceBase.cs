@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Communications.Connectivity;
-using Communications.Utilities;
+using Connectivity;
+using Utilities;
 
 namespace Communications
 {
@@ -276,6 +276,11 @@ namespace Communications
 			int numberOfTry = 0;
 			do
 			{
+				// ResponseWaitEvent is manual-reset, so a signal left over from an earlier reply
+				// would otherwise end this wait at once. It is reset before the write, because a
+				// reply can arrive before Write returns.
+				ResponseWaitEvent.Reset();
+
 				if ( Connection.Write( message.Buffer, offset, count ) == false )
 				{
 					lock ( CommLock )
@@ -293,9 +298,6 @@ namespace Communications
 				}
 
 				DateTime sentTime = DateTime.Now;
-				// ResponseWaitEvent is manual-reset, so a signal left over from an earlier reply
-				// would otherwise end this wait at once.
-				ResponseWaitEvent.Reset();
 
 				// 응답을 기다린다.
 				WaitResult result = WaitForEvent( ResponseWaitEvent, millisecondsTimeout );

@@ -168,7 +168,7 @@ namespace Communications {
 
         #region Public member variables
 
-        private int[] outputFormats = new int[FENDABEXProfile.MaxOutputCnannels];
+        private int[] outputFormats = new int[FENDABEXProfile.MaxOutputs];
 
         /// <summary>
         /// Gets whether this device is active one.
@@ -355,10 +355,10 @@ namespace Communications {
         public static bool IsReservedClientName(string name) {
             if (string.IsNullOrEmpty(name)) return false;
             int len = name.Length;
-            if (len < 3) return false;
-            if (!name.Substring(0, 3).Equals("FENDABEX", StringComparison.OrdinalIgnoreCase)) return false;
-            if (len == 3) return true;
-            for (int i = 3; i < len; i++) {
+            if (len < 8) return false;
+            if (!name.Substring(0, 8).Equals("FENDABEX", StringComparison.OrdinalIgnoreCase)) return false;
+            if (len == 8) return true;
+            for (int i = 8; i < len; i++) {
                 if (!char.IsDigit(name[i])) return false;
             }
             return true;
@@ -675,8 +675,8 @@ namespace Communications {
             // current source, and all others are disconnected.
             if (avoutChFlag == Profile.AvailableOutChFlag) {
 
-                byte[] channelArray = new byte[17];
-                for (int i = 0; i < 17; i++) {
+                byte[] channelArray = new byte[FENDABEXProfile.MaxChannels];
+                for (int i = 0; i < channelArray.Length; i++) {
                     if (i < Profile.NumOfActualDevChannels) {
                         int userChId = Profile.ConvertChIdDeviceToUser(i);
                         channelArray[i] = (byte)((userChId >= 0) ? inputCh : Profile.DisconnectedInputChId);
@@ -1657,16 +1657,16 @@ namespace Communications {
                         }
                         else {
                             // Unknown signals are treated as 3G.
-                            signalInfos[chId].SignalType = VideoSignalType.SDI_3G;
+                            signalInfos[chId].SignalType = VideoSignalType.HD3G;
                         }
 
                     }
 
                     var videoPortType = Profile.VideoPortInfo[chId];
                     if (videoPortType == VideoPortType.HDMI && sdiSize != 0) {
-                        // LockError is ORed into the state, so an input can be HasSignal and
-                        // LockError at once.
-                        if (packet[5 + infoSize + i - Profile.NumOfSDIChannels] == 1) signalInfos[chId].State |= VideoSignalState.LockError;
+                        // IsHdcpOn is ORed into the state, so an input can be HasSignal and
+                        // IsHdcpOn at once.
+                        if (packet[5 + infoSize + i - Profile.NumOfSDIChannels] == 1) signalInfos[chId].State |= VideoSignalState.IsHdcpOn;
                     }
                 }
             }
@@ -1802,9 +1802,9 @@ namespace Communications {
                 packet[4] != LastSentMessage[4])
                 return false;
 
-            var outputFormats = new byte[FENDABEXProfile.MaxOutputCnannels];
+            var outputFormats = new byte[FENDABEXProfile.MaxOutputs];
             int length = Math.Min(Profile.NumOfActualDevChannels, infoSize);
-            for (int i = 0; i < FENDABEXProfile.MaxOutputCnannels; i++) {
+            for (int i = 0; i < FENDABEXProfile.MaxOutputs; i++) {
                 outputFormats[i] = (byte)Profile.DisconnectedInputChId;
             }
             for (int i = 0; i < length; i++) {

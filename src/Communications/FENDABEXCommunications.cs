@@ -127,4 +127,52 @@ namespace Communications
         HD3G,
         Unknown
     }
+
+    /// <summary>
+    /// Error codes of the update reply. Other values are shown by number.
+    /// </summary>
+    public static class FENDABEXUpdateErrorCode
+    {
+        public const byte Success = 0;
+        public const byte NoUpdateFile = 1;
+    }
+
+    public class ClientSettingsChangedEventArgs : EventArgs
+    {
+        public enum Settings
+        {
+            All,
+            Input,
+            Output,
+            Network,
+            System,
+            OutputFormat
+        }
+
+        public ClientSettingsChangedEventArgs(Settings changedSettings, object data)
+        {
+            ChangedSettings = changedSettings;
+            Data = data;
+        }
+
+        public Settings ChangedSettings { get; private set; }
+
+        public object Data { get; private set; }
+    }
+
+    /// <summary>
+    /// Both arrays are indexed by user input CH ID.
+    /// </summary>
+    public class InputSignalSettingsChangedInfo
+    {
+        public InputSignalSettingsChangedInfo(FENDABEXSignalInfo[] signalInfos, VideoPortType?[] portInfo)
+        {
+            SignalInfos = signalInfos;
+            PortInfo = portInfo;
+        }
+
+        public FENDABEXSignalInfo[] SignalInfos { get; private set; }
+
+        public VideoPortType?[] PortInfo { get; private set; }
+    }
 }

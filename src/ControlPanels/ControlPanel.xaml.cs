@@ -38,6 +38,15 @@ namespace ControlPanels
 			InitializeComponent();
             this.DataContext = this;
 
+            // Each channel button is enabled by the SupportedChannelFlag bit its Tag names. The
+            // Tag is the boxed byte the converter takes as parameter; ConverterParameter cannot be
+            // bound, so a shared Style in XAML could not pass it.
+            ChannelFlagToChannelEnableConverter channelFlagConverter = new ChannelFlagToChannelEnableConverter();
+            foreach (ToggleButton tb in outputChGrid.Children.Cast<ToggleButton>().Concat(inputChGrid.Children.Cast<ToggleButton>()))
+            {
+                tb.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding("SupportedChannelFlag") { Converter = channelFlagConverter, ConverterParameter = tb.Tag });
+            }
+
             // With SupportedChannelFlag still 0, every function button starts disabled until a
             // device selection arrives.
             UpdateFunctionControls();

@@ -114,7 +114,7 @@ namespace ControlPanels
             this.PortName = videoPortInfo[channelId] == VideoPortType.SDI ? "SDI" : "HDMI";            
 
             // With no signal, HDCP cannot be reported.
-            if (signalInfoList[channelId].State == SignalState.NotConnected)
+            if (signalInfoList[channelId].State == VideoSignalState.NoSignal)
             {
                 this.SignalStatus = "X";
                 this.HDCP = "-";
@@ -130,8 +130,8 @@ namespace ControlPanels
                 return;
             }
             
-            // HDCP is taken from the UHD flag bit of State.
-            this.HDCP = (signalInfoList[channelId].State & SignalState.UHD) == 0 ? "OFF" : "ON";
+            // HDCP is taken from the IsHdcpOn flag bit of State.
+            this.HDCP = (signalInfoList[channelId].State & VideoSignalState.IsHdcpOn) == 0 ? "OFF" : "ON";
         }
 
         private void OnPropertyChanged(object sender, string propertyName)

@@ -45,6 +45,8 @@ namespace CustomControls
 
         public CustomWindow()
         {
+            // The style lives in the application resources (App.xaml merges WindowStyle.xaml).
+            SetResourceReference(StyleProperty, "CustomWindowStyle");
             Loaded += new RoutedEventHandler(CustomWindow_Loaded);
         }
 
