@@ -770,14 +770,8 @@ namespace FendabexDevice
                 payload.Add(routing[output]);
             }
             payload.Add(MonitorOutput >= 0 ? routing[MonitorOutput] : DisconnectedInput);
-            payload.Add((byte)(isDhcp ? 1 : 0));
-            payload.AddRange(ip);
-            payload.AddRange(gateway);
-            payload.AddRange(subnetMask);
-            payload.AddRange(options.Mac);
-            payload.Add((byte)(serverPort >> 8));
-            payload.Add((byte)serverPort);
-            payload.AddRange(serverIp);
+            // The network part has the layout of the network info reply.
+            payload.AddRange(NetworkInfo());
             payload.Add(options.ModelId);
             return payload.ToArray();
         }
