@@ -102,7 +102,7 @@ namespace ApplicationSettings
         /// ClientAdded can be raised away from the UI thread, and Invoke runs the handler
         /// synchronously on the dispatcher because it touches the panels. It acts only when the
         /// added client is identical to the current one. It then moves the working mode onto the
-        /// new instance, refreshes the status and re-points the network and system panels.
+        /// new instance, refreshes the status and re-points the network, system and output panels.
         /// </summary>
         void ControlCenter_ClientAdded(object sender, FENDABEXClient client)
         {
@@ -125,6 +125,8 @@ namespace ApplicationSettings
 
                             networkSetupPanel.SetClient(this.client);
                             systemSetupPanel.SetClient(this.client);
+                            if (this.client.Profile.IsOutputFormatProgrammable)
+                                outputSetupPanel.SetClient(this.client);
 
                             // If the same object was re-added, it must not be set to Idle, because
                             // that would undo the mode just copied onto it.

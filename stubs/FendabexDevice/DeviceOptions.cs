@@ -30,21 +30,13 @@ namespace FendabexDevice
         /// </summary>
         public byte FrameId = 0;
 
+        /// <summary>
+        /// The model it plays. Its protocol version, SDI and HDMI inputs and monitor output follow
+        /// from it, as the program's FENDABEXProfile has them.
+        /// </summary>
         public byte ModelId = 1;
 
-        /// <summary>
-        /// Protocol version that sets the reply layouts: 1 has 14 routing bytes and the monitor
-        /// output at device output 14, later versions have 16 routing bytes.
-        /// </summary>
-        public int ProtocolVersion = 1;
-
         public byte[] Mac = { 0x02, 0x00, 0x00, 0x00, 0x00, 0x01 };
-
-        /// <summary>
-        /// How many leading device inputs are SDI. The HDMI flag bytes start with the first input
-        /// after them.
-        /// </summary>
-        public int SdiInputs = 8;
 
         /// <summary>
         /// Device input -> signal type (0 SD, 1 480p, 2 HD, 3 3G). Inputs not listed carry no
@@ -73,21 +65,27 @@ namespace FendabexDevice
         public byte? UpdatePld;
 
         /// <summary>
-        /// How long an update runs, from the start command back to BootingCompleted.
+        /// How long an update runs, from the start command to the restart. The default leaves the
+        /// last 10% (Booting) and the 10% before it (PLDUpdateEnded) long enough for the program's
+        /// 500 ms PLD polling to see one of them before the connection drops.
         /// </summary>
-        public int UpdateMilliseconds = 2000;
+        public int UpdateMilliseconds = 5000;
 
         #endregion
 
         #region Command line
 
         public const string Usage =
-            "FendabexDevice [--host H] [--port N] [--frame N] [--model N] [--protocol N]\n" +
-            "               [--mac 02:00:00:00:00:01] [--sdi N] [--signal 0,1:3,9] [--hdcp 9]\n" +
-            "               [--reference] [--update-fw 2.1] [--update-pld 18|0x18] [--update-ms N]\n" +
+            "FendabexDevice [--host H] [--port N] [--frame N] [--model N] [--mac 02:00:00:00:00:01]\n" +
+            "               [--signal 0,1:3,9] [--hdcp 9] [--reference] [--update-fw 2.1]\n" +
+            "               [--update-pld 0x18] [--update-ms N]\n" +
+            "  --model   model ID; its protocol, SDI and HDMI inputs and monitor output follow from it\n" +
             "  --signal  device inputs carrying a signal, each N (HD) or N:TYPE (0 SD, 1 480p, 2 HD, 3 3G)\n" +
             "  --hdcp    device inputs whose HDCP flag is on\n" +
-            "  --update-fw / --update-pld  versions of the update files it holds (none by default)";
+            "  --update-fw / --update-pld  versions of the update files it holds (none by default)\n" +
+            "  --update-pld  N is decimal, 0xN hex; the program shows PLD versions in hex: 0x18 (24) shows as 18\n" +
+            "It connects to the server again about once a second whenever the connection is down,\n" +
+            "and after an update it restarts as a unit does; Ctrl+C stops it.";
 
         /// <summary>
         /// Reads the command line. Throws ArgumentException on an unknown option or a bad value.
@@ -123,14 +121,8 @@ namespace FendabexDevice
                     case "--model":
                         options.ModelId = (byte)ParseInt(name, value, 0, 255);
                         break;
-                    case "--protocol":
-                        options.ProtocolVersion = ParseInt(name, value, 1, 255);
-                        break;
                     case "--mac":
                         options.Mac = ParseMac(value);
-                        break;
-                    case "--sdi":
-                        options.SdiInputs = ParseInt(name, value, 0, 16);
                         break;
                     case "--signal":
                         options.Signals = new Dictionary<int, byte>();

@@ -1,19 +1,18 @@
 // Stand-in for a FENDABEX routing switcher, for running and testing CydeVik without the hardware.
 // It is not the device's software: it was written from the program's own client code.
 using System;
-using System.Net.Sockets;
 using System.Threading;
 
 namespace FendabexDevice
 {
     /// <summary>
-    /// Plays one routing switcher against the program's server until the connection closes.
+    /// Plays one routing switcher against the program's server until Ctrl+C. Like a unit, it
+    /// connects again about once a second while it has no connection.
     /// </summary>
     public static class Program
     {
         /// <summary>
-        /// Exit codes: 0 after the connection has closed, 1 when it could not connect, 2 on a bad
-        /// command line.
+        /// Exit codes: 0 after Ctrl+C, 2 on a bad command line.
         /// </summary>
         public static int Main(string[] args)
         {
@@ -37,27 +36,17 @@ namespace FendabexDevice
 
             using (var device = new StandInDevice(options))
             {
-                try
-                {
-                    device.Connect();
-                }
-                catch (SocketException e)
-                {
-                    Console.Error.WriteLine("Could not connect to {0}:{1}: {2}", options.Host, options.Port, e.Message);
-                    return 1;
-                }
-
                 Console.WriteLine(
-                    "Stand-in FENDABEX routing switcher (model {0}, protocol {1}, frame ID {2}, MAC {3}) connected to {4}:{5}.",
-                    options.ModelId, options.ProtocolVersion, options.FrameId, BitConverter.ToString(options.Mac), options.Host, options.Port);
+                    "Stand-in FENDABEX routing switcher (model {0}, frame ID {1}, MAC {2}) for {3}:{4}. Ctrl+C stops it.",
+                    options.ModelId, options.FrameId, BitConverter.ToString(options.Mac), options.Host, options.Port);
 
                 Console.CancelKeyPress += (sender, e) =>
                 {
                     e.Cancel = true;
                     device.Close();
                 };
+                device.Start();
                 device.WaitUntilClosed(Timeout.Infinite);
-                Console.WriteLine("Connection closed.");
             }
             return 0;
         }

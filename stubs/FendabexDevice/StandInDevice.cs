@@ -9,6 +9,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Communications;
 
 namespace FendabexDevice
 {
@@ -94,10 +95,17 @@ namespace FendabexDevice
 
         private readonly DeviceOptions options;
         private readonly object syncRoot = new object();
-        private readonly ManualResetEvent closedEvent = new ManualResetEvent(true);
+
+        // What the model sets, taken from the program's own profile of it, as a unit is built.
+        private readonly int protocolVersion;
+        private readonly int sdiInputs;
+        private readonly int monitorOutput;
+
+        // Set while it is stopped: the run loop then ends and connects no more.
+        private readonly ManualResetEvent stopEvent = new ManualResetEvent(true);
 
         private volatile TcpClient tcpClient;
-        private Thread readThread;
+        private Thread runThread;
         private volatile bool isConnected;
 
         // Device state, guarded by syncRoot.
@@ -121,9 +129,11 @@ namespace FendabexDevice
         private readonly byte?[] signals = new byte?[Channels];
         private readonly bool[] hdcp = new bool[Channels];
 
-        // The running update: its target (0 when none) and the time since its start.
+        // The running update: its target (0 when none), the time since its start and the timer
+        // that ends it.
         private byte updateTarget;
         private readonly Stopwatch updateClock = new Stopwatch();
+        private Timer updateTimer;
 
         #endregion
 
@@ -139,15 +149,19 @@ namespace FendabexDevice
             {
                 throw new ArgumentException("Mac must have 6 bytes.", "options");
             }
-            if (options.ProtocolVersion < 1 || options.SdiInputs < 0 || options.SdiInputs > Channels || options.UpdateMilliseconds < 0)
+            if (options.UpdateMilliseconds < 0)
             {
-                throw new ArgumentException("ProtocolVersion, SdiInputs or UpdateMilliseconds is out of range.", "options");
+                throw new ArgumentException("UpdateMilliseconds is out of range.", "options");
             }
             if (options.UpdateFirmware != null && (options.UpdateFirmware.Major > 255 || options.UpdateFirmware.Minor > 255))
             {
                 throw new ArgumentException("UpdateFirmware must have a major and minor of 0..255.", "options");
             }
             this.options = options;
+            var profile = new FENDABEXProfile(options.ModelId);
+            protocolVersion = profile.ProtocolVer;
+            sdiInputs = profile.NumOfSDIChannels;
+            monitorOutput = profile.MonitorOutChannelId;
 
             SetDefaultSettings();
             changedBits = 0;
@@ -195,7 +209,7 @@ namespace FendabexDevice
         /// </summary>
         private int DeviceChannels
         {
-            get { return options.ProtocolVersion == 1 ? 14 : Channels; }
+            get { return protocolVersion == 1 ? 14 : Channels; }
         }
 
         /// <summary>
@@ -203,15 +217,15 @@ namespace FendabexDevice
         /// </summary>
         private byte DisconnectedInput
         {
-            get { return (byte)(options.ProtocolVersion == 1 ? 15 : 31); }
+            get { return (byte)(protocolVersion == 1 ? 15 : 31); }
         }
 
         /// <summary>
-        /// Device output of the monitor output: 14 for protocol 1, else none (-1).
+        /// Device output of the monitor output: 14 on the models that have one, else none (-1).
         /// </summary>
         private int MonitorOutput
         {
-            get { return options.ProtocolVersion == 1 ? 14 : -1; }
+            get { return monitorOutput; }
         }
 
         private bool IsValidInput(int input)
@@ -393,8 +407,8 @@ namespace FendabexDevice
         /// <summary>
         /// Moves a running update on by the time elapsed since its start. Firmware: FWUpdate for 90%
         /// of the time, then Booting. PLD: PLDUpdateStarted for 10%, PLDUpdate with a percentage
-        /// up to 80%, PLDUpdateEnded up to 90%, then Booting. At the end the new version is taken
-        /// and the state is BootingCompleted again. Caller holds syncRoot.
+        /// up to 80%, PLDUpdateEnded up to 90%, then Booting, and at the end EndUpdate. Caller
+        /// holds syncRoot.
         /// </summary>
         private void AdvanceUpdate()
         {
@@ -407,18 +421,7 @@ namespace FendabexDevice
             int total = options.UpdateMilliseconds;
             if (elapsed >= total)
             {
-                if (updateTarget == UpdateTargetFirmware)
-                {
-                    firmware = new Version(options.UpdateFirmware.Major, options.UpdateFirmware.Minor);
-                }
-                else
-                {
-                    pld = options.UpdatePld.Value;
-                }
-                updateTarget = 0;
-                updateClock.Reset();
-                updatePercent = 0;
-                state = StateBootingCompleted;
+                EndUpdate();
                 return;
             }
 
@@ -447,67 +450,74 @@ namespace FendabexDevice
             }
         }
 
+        /// <summary>
+        /// Ends the running update as the unit does: it takes the new version and restarts, so it
+        /// is BootingCompleted again and its connection drops; the run loop then connects to the
+        /// server again. The update timer calls it when no request has. Caller holds syncRoot.
+        /// </summary>
+        private void EndUpdate()
+        {
+            if (updateTarget == 0)
+            {
+                return;
+            }
+            if (updateTarget == UpdateTargetFirmware)
+            {
+                firmware = new Version(options.UpdateFirmware.Major, options.UpdateFirmware.Minor);
+            }
+            else
+            {
+                pld = options.UpdatePld.Value;
+            }
+            updateTarget = 0;
+            updateClock.Reset();
+            updateTimer.Dispose();
+            updatePercent = 0;
+            state = StateBootingCompleted;
+            Disconnect(tcpClient);
+        }
+
         #endregion
 
         #region Connection
 
         /// <summary>
-        /// Connects to options.Host:options.Port and serves frames on a background thread. Throws
-        /// SocketException when the server cannot be reached.
+        /// How long it waits before it connects again after a connection has ended or failed.
         /// </summary>
-        public void Connect()
+        private const int RetryMilliseconds = 1000;
+
+        /// <summary>
+        /// Starts a background thread that keeps the device on options.Host:options.Port, as a
+        /// unit keeps trying to reach its server: it connects, serves frames until the connection
+        /// ends, and connects again about once a second until Close.
+        /// </summary>
+        public void Start()
         {
-            if (isConnected)
+            if (runThread != null)
             {
-                throw new InvalidOperationException("Already connected.");
+                throw new InvalidOperationException("Already started.");
             }
 
-            var client = new TcpClient();
-            try
-            {
-                client.NoDelay = true;
-                client.Connect(options.Host, options.Port);
-            }
-            catch
-            {
-                client.Close();
-                throw;
-            }
-
-            tcpClient = client;
-            closedEvent.Reset();
-            isConnected = true;
-            readThread = new Thread(() => ReadLoop(client));
-            readThread.IsBackground = true;
-            readThread.Name = "FendabexDevice " + options.FrameId;
-            readThread.Start();
+            stopEvent.Reset();
+            runThread = new Thread(Run);
+            runThread.IsBackground = true;
+            runThread.Name = "FendabexDevice " + options.FrameId;
+            runThread.Start();
         }
 
         /// <summary>
-        /// Closes its side of the connection and waits for the serving thread to end.
+        /// Stops reconnecting, closes its side of the connection and waits for the run loop to end.
         /// </summary>
         public void Close()
         {
-            TcpClient client = tcpClient;
-            if (client != null)
-            {
-                try
-                {
-                    client.Client.Shutdown(SocketShutdown.Both);
-                }
-                catch (Exception)
-                {
-                }
-                client.Close();
-            }
+            stopEvent.Set();
+            Disconnect(tcpClient);
 
-            Thread thread = readThread;
+            Thread thread = runThread;
             if (thread != null && thread != Thread.CurrentThread)
             {
                 thread.Join(2000);
             }
-            isConnected = false;
-            closedEvent.Set();
         }
 
         public void Dispose()
@@ -516,16 +526,65 @@ namespace FendabexDevice
         }
 
         /// <summary>
-        /// Waits until the connection has closed, from either side. Returns false on a timeout.
+        /// Waits until Close has stopped it. Returns false on a timeout.
         /// </summary>
         public bool WaitUntilClosed(int millisecondsTimeout)
         {
-            return closedEvent.WaitOne(millisecondsTimeout);
+            return stopEvent.WaitOne(millisecondsTimeout);
+        }
+
+        private void Run()
+        {
+            do
+            {
+                var client = new TcpClient();
+                try
+                {
+                    client.NoDelay = true;
+                    client.Connect(options.Host, options.Port);
+                }
+                catch (SocketException)
+                {
+                    client.Close();
+                    continue;
+                }
+
+                tcpClient = client;
+                // Close sets stopEvent before it reads tcpClient, so a client it missed is not
+                // served.
+                if (!stopEvent.WaitOne(0))
+                {
+                    Console.WriteLine("Connected to {0}:{1}.", options.Host, options.Port);
+                    isConnected = true;
+                    ReadLoop(client);
+                    isConnected = false;
+                    Console.WriteLine("Connection closed.");
+                }
+                client.Close();
+            } while (!stopEvent.WaitOne(RetryMilliseconds));
         }
 
         /// <summary>
-        /// Serves one connection. It touches only its own client, so a late end of an old
-        /// connection cannot close a newer one.
+        /// Shuts the connection down both ways, which also ends a read that waits on it.
+        /// </summary>
+        private static void Disconnect(TcpClient client)
+        {
+            if (client == null)
+            {
+                return;
+            }
+            try
+            {
+                client.Client.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception)
+            {
+            }
+            client.Close();
+        }
+
+        /// <summary>
+        /// Serves one connection until it ends; Run then closes it.
         /// </summary>
         private void ReadLoop(TcpClient client)
         {
@@ -564,15 +623,6 @@ namespace FendabexDevice
             catch (InvalidOperationException)
             {
                 // Closed before the serving thread got its stream.
-            }
-            finally
-            {
-                client.Close();
-                if (client == tcpClient)
-                {
-                    isConnected = false;
-                    closedEvent.Set();
-                }
             }
         }
 
@@ -758,7 +808,7 @@ namespace FendabexDevice
         /// </summary>
         private byte[] SysInfo()
         {
-            int routingBytes = (options.ProtocolVersion == 1) ? 14 : 16;
+            int routingBytes = (protocolVersion == 1) ? 14 : 16;
             var payload = new List<byte>();
             payload.Add(state);
             payload.Add((byte)(isFanOn ? 1 : 0));
@@ -810,24 +860,24 @@ namespace FendabexDevice
         /// <summary>
         /// One type byte per device input (14 on protocol 1, 16 on 2, 10 on 3, 16 later; 255 for
         /// no signal), then, except on protocol 2, one HDCP flag byte per input after the SDI
-        /// ones: the flag of input i sits infoSize + i - SdiInputs bytes after [5]. Padded with
+        /// ones: the flag of input i sits infoSize + i - sdiInputs bytes after [5]. Padded with
         /// zeros to the 22 bytes (protocol 1-3) or 32 bytes the reader requires.
         /// </summary>
         private byte[] InputSignalInfo()
         {
-            int version = options.ProtocolVersion;
+            int version = protocolVersion;
             int infoSize = (version == 1) ? 14 : (version == 3) ? 10 : 16;
             bool hasFlags = (version != 2);
-            int flagCount = hasFlags ? Math.Max(0, infoSize - options.SdiInputs) : 0;
+            int flagCount = hasFlags ? Math.Max(0, infoSize - sdiInputs) : 0;
             int minimum = (version <= 3) ? 22 : 32;
 
             var payload = new byte[Math.Max(minimum, infoSize + flagCount)];
             for (int input = 0; input < infoSize; input++)
             {
                 payload[input] = signals[input].HasValue ? signals[input].Value : NoSignal;
-                if (hasFlags && input >= options.SdiInputs)
+                if (hasFlags && input >= sdiInputs)
                 {
-                    payload[infoSize + input - options.SdiInputs] = (byte)((signals[input].HasValue && hdcp[input]) ? 1 : 0);
+                    payload[infoSize + input - sdiInputs] = (byte)((signals[input].HasValue && hdcp[input]) ? 1 : 0);
                 }
             }
             return payload;
@@ -856,7 +906,7 @@ namespace FendabexDevice
         /// </summary>
         private byte[] OutputChannelInfo()
         {
-            int count = (options.ProtocolVersion == 1) ? 15 : 16;
+            int count = (protocolVersion == 1) ? 15 : 16;
             var payload = new byte[count];
             Array.Copy(routing, payload, count);
             return payload;
@@ -893,6 +943,7 @@ namespace FendabexDevice
                 updateTarget = target;
                 updatePercent = 0;
                 updateClock.Restart();
+                updateTimer = new Timer(x => { lock (syncRoot) { EndUpdate(); } }, null, options.UpdateMilliseconds, Timeout.Infinite);
                 state = (target == UpdateTargetFirmware) ? StateFWUpdate : StatePldUpdateStarted;
             }
 

@@ -13,13 +13,12 @@ namespace CydeVik.Tests
 {
     public class ClientJobTests
     {
-        private static DeviceOptions Options(byte lastMacByte, byte modelId = 1, int protocol = 1, byte frameId = 3)
+        private static DeviceOptions Options(byte lastMacByte, byte modelId = 1, byte frameId = 3)
         {
             return new DeviceOptions
             {
                 FrameId = frameId,
                 ModelId = modelId,
-                ProtocolVersion = protocol,
                 Mac = new byte[] { 0x02, 0x00, 0x00, 0x00, 0x00, lastMacByte },
             };
         }
@@ -162,7 +161,7 @@ namespace CydeVik.Tests
         }
 
         [Fact]
-        public void FirmwareUpdateReadsTheFileVersionAndRunsToTheNewVersion()
+        public void FirmwareUpdateReadsTheFileVersionAndTheRestartedDeviceReportsTheNewVersion()
         {
             DeviceOptions options = Options(0x19);
             options.UpdateFirmware = new Version(2, 1);
@@ -181,10 +180,11 @@ namespace CydeVik.Tests
                 Assert.True(client.StartFirmwareUpdate(out errorMessage));
                 Assert.Equal((byte)SystemState.FWUpdate, session.Device.State);
 
-                FENDABEXSystemStateInfo state = new FENDABEXSystemStateInfo();
-                DeviceSession.WaitUntil(() => client.SendGetStatusCommand(ref state, 1000) && state.State == SystemState.BootingCompleted, "the update to end");
-                Assert.Equal(new Version(2, 1), session.Device.Firmware);
-                client.WorkingMode = WorkingMode.Idle;
+                // At the end the device restarts: its link drops and it connects again.
+                FENDABEXClient restarted = session.Accept();
+                Assert.False(client.Connection.IsConnected);
+                Assert.True(FENDABEXClient.IsIdentical(client, restarted));
+                Assert.Equal("2.1", restarted.FirmwareVersion);
             }
         }
 
@@ -208,8 +208,9 @@ namespace CydeVik.Tests
         [Fact]
         public void OutputFormatsAreReadAndSet()
         {
-            // FENDABEX-HD808M-SE: protocol 3, output formats programmable.
-            using (var session = new DeviceSession(Options(0x1b, 11, 3)))
+            // FENDABEX-HD808M-SE: protocol 3, output formats programmable. In SystemSetup the
+            // monitor's own reads do not overwrite OutputFormats between the change and the send.
+            using (var session = new DeviceSession(Options(0x1b, 11), WorkingMode.SystemSetup))
             {
                 FENDABEXClient client = session.Client;
                 Assert.True(client.UpdateOutputSettings(false));
@@ -226,10 +227,8 @@ namespace CydeVik.Tests
         [Fact]
         public void InputSignalChangeRaisesInputSettingsWithTheHdcpFlag()
         {
-            // FENDABEX-HD808M: protocol 1, eight HDMI inputs.
-            DeviceOptions options = Options(0x1c, 5, 1);
-            options.SdiInputs = 0;
-            using (var session = new DeviceSession(options))
+            // FENDABEX-HD1616M: protocol 4, sixteen HDMI inputs.
+            using (var session = new DeviceSession(Options(0x1c, 12)))
             {
                 InputSignalSettingsChangedInfo changed = null;
                 session.Client.SettingsChanged += (sender, e) =>
