@@ -96,10 +96,9 @@ namespace FendabexDevice
         private readonly DeviceOptions options;
         private readonly object syncRoot = new object();
 
-        // What the model sets, taken from the program's own profile of it, as a unit is built.
-        private readonly int protocolVersion;
-        private readonly int sdiInputs;
-        private readonly int monitorOutput;
+        // What the model sets (protocol version, SDI inputs, monitor output), taken from the
+        // program's own profile of it, as a unit is built.
+        private readonly FENDABEXProfile profile;
 
         // Set while it is stopped: the run loop then ends and connects no more.
         private readonly ManualResetEvent stopEvent = new ManualResetEvent(true);
@@ -158,10 +157,7 @@ namespace FendabexDevice
                 throw new ArgumentException("UpdateFirmware must have a major and minor of 0..255.", "options");
             }
             this.options = options;
-            var profile = new FENDABEXProfile(options.ModelId);
-            protocolVersion = profile.ProtocolVer;
-            sdiInputs = profile.NumOfSDIChannels;
-            monitorOutput = profile.MonitorOutChannelId;
+            profile = new FENDABEXProfile(options.ModelId);
 
             SetDefaultSettings();
             changedBits = 0;
@@ -209,7 +205,7 @@ namespace FendabexDevice
         /// </summary>
         private int DeviceChannels
         {
-            get { return protocolVersion == 1 ? 14 : Channels; }
+            get { return profile.ProtocolVer == 1 ? 14 : Channels; }
         }
 
         /// <summary>
@@ -217,7 +213,7 @@ namespace FendabexDevice
         /// </summary>
         private byte DisconnectedInput
         {
-            get { return (byte)(protocolVersion == 1 ? 15 : 31); }
+            get { return (byte)profile.DisconnectedInputChId; }
         }
 
         /// <summary>
@@ -225,7 +221,7 @@ namespace FendabexDevice
         /// </summary>
         private int MonitorOutput
         {
-            get { return monitorOutput; }
+            get { return profile.MonitorOutChannelId; }
         }
 
         private bool IsValidInput(int input)
@@ -808,7 +804,7 @@ namespace FendabexDevice
         /// </summary>
         private byte[] SysInfo()
         {
-            int routingBytes = (protocolVersion == 1) ? 14 : 16;
+            int routingBytes = (profile.ProtocolVer == 1) ? 14 : 16;
             var payload = new List<byte>();
             payload.Add(state);
             payload.Add((byte)(isFanOn ? 1 : 0));
@@ -865,9 +861,10 @@ namespace FendabexDevice
         /// </summary>
         private byte[] InputSignalInfo()
         {
-            int version = protocolVersion;
+            int version = profile.ProtocolVer;
             int infoSize = (version == 1) ? 14 : (version == 3) ? 10 : 16;
             bool hasFlags = (version != 2);
+            int sdiInputs = profile.NumOfSDIChannels;
             int flagCount = hasFlags ? Math.Max(0, infoSize - sdiInputs) : 0;
             int minimum = (version <= 3) ? 22 : 32;
 
@@ -906,7 +903,7 @@ namespace FendabexDevice
         /// </summary>
         private byte[] OutputChannelInfo()
         {
-            int count = (protocolVersion == 1) ? 15 : 16;
+            int count = (profile.ProtocolVer == 1) ? 15 : 16;
             var payload = new byte[count];
             Array.Copy(routing, payload, count);
             return payload;
