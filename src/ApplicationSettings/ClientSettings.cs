@@ -89,7 +89,8 @@ namespace ApplicationSettings
         {
             string directoryPath = System.IO.Path.GetDirectoryName(filePathName);
 
-            if (! System.IO.Directory.Exists(directoryPath))
+            // A plain file name has no directory part and is saved in the current directory.
+            if (directoryPath.Length != 0 && ! System.IO.Directory.Exists(directoryPath))
                 System.IO.Directory.CreateDirectory(directoryPath);
 
             lock (LockObj)

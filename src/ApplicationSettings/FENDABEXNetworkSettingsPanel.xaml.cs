@@ -107,8 +107,8 @@ namespace ApplicationSettings
             }
             catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
-                // IPAddressControl parses each field with int.Parse, which throws on an empty or
-                // overlong field.
+                // IPAddressControl parses each field with byte.Parse, which throws on an empty
+                // field or one above 255.
                 MessageBox.Show(window, "Invalid IP address.", "Network Setup", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }

@@ -321,10 +321,9 @@ namespace Communications
 				}
 				else // Timeout
 				{
+					this.TimeoutErrorCount++;
 					if ( MinTimeIntervalBetweenMessages != 0 )
 					{
-						this.TimeoutErrorCount++;
-
 						// 시간초과가 발생하였다. 다음 메시지를 보내기 전에 일정 시간동안 지연한다.
 						var delay = DateTime.Now - sentTime;
 						if ( (int) delay.TotalMilliseconds < MinTimeIntervalBetweenMessages )

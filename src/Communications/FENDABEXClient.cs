@@ -667,7 +667,7 @@ namespace Communications {
             ulong avoutChFlag = outputChFlag & Profile.AvailableOutChFlag;
             if (avoutChFlag == 0uL) return false;
             // DisconnectedInputChId is accepted as an input, to unroute outputs.
-            if (inputCh != Profile.DisconnectedInputChId && inputCh > Profile.NumOfChannels)
+            if (inputCh != Profile.DisconnectedInputChId && inputCh >= Profile.NumOfChannels)
                 return false;
 
             // When every available output is selected, one SetAllChannel frame replaces the whole

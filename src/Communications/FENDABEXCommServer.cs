@@ -176,13 +176,13 @@ namespace Communications
                 lock (this.SyncRoot)
                 {
                     FENDABEXClient client = sender as FENDABEXClient;
-                    // Cleaning up first drops finished pending clients, so they are not matched as
-                    // duplicates below.
+                    // Cleaning up first drops finished pending clients; busy ones that stay pending
+                    // are skipped below, so only a registered duplicate is matched.
                     this.CleanupRemovePendingClients();
 
                     IEnumerable<FENDABEXClient> duplicatedClients =
                         from x in this.Clients
-                        where x != client && FENDABEXClient.IsIdentical(x, client)
+                        where x != client && !this.removePendingClients.Contains(x) && FENDABEXClient.IsIdentical(x, client)
                         select x;
 
                     // A newly identified client replaces an existing identical one. The old entry

@@ -38,7 +38,7 @@ namespace Communications
         /// <summary>
         /// CH ID of monitor output for the device. (-1 if not supported)
         /// </summary>
-        private int monitorOutChannelId;
+        private int monitorOutChannelId = -1;
         /// <summary>
         /// Bit i set means CH ID i (output ch i+1) is available. Initialize only ORs bits in, so it
         /// relies on this field starting at zero.

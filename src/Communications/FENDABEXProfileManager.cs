@@ -12,8 +12,8 @@ namespace Communications
         private const int DummyProfileModelId = 255;
         public FENDABEXProfileManager()
         {
-            // The profile for model 255 is created here so DummyProfile can index it. After
-            // ClearConfigs, DummyProfile throws until GetProfile(255) runs again.
+            // The profile for model 255 is created here; after ClearConfigs, DummyProfile creates
+            // it again.
             this.GetProfile(DummyProfileModelId);
         }
 
@@ -44,7 +44,7 @@ namespace Communications
         {
             get
             {
-                return this.configList[DummyProfileModelId];
+                return this.GetProfile(DummyProfileModelId);
             }
         }
 

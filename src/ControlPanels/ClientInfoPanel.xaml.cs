@@ -148,7 +148,12 @@ namespace ControlPanels
 
         private void ControlCenter_NameChanged(object sender, FENDABEXClient client)
         {
-            UpdateInfoBoxHeader(client);
+            // The header shows a device only while it is the one selected device.
+            List<FENDABEXClient> selectedClients = ControlCenter.Instance.GetSelectedClients(client.Owner as FENDABEXCommServer);
+            if (selectedClients != null && selectedClients.Count == 1 && selectedClients[0] == client)
+            {
+                UpdateInfoBoxHeader(client);
+            }
         }
 
         #endregion // methods

@@ -259,6 +259,8 @@ namespace ControlPanels
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);
 
+                    // The click has already checked the toggle; the service is not running.
+                    startButton.IsChecked = false;
                     return;
                 }
 

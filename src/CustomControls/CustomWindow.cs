@@ -181,7 +181,7 @@ namespace CustomControls
 
                 string fmtStr = "About {0}";
                 string about = string.Format(fmtStr, Title);
-                AppendMenu(hMenu, MF_STRING, IDM_ABOUT, string.Format(about, Title));
+                AppendMenu(hMenu, MF_STRING, IDM_ABOUT, about);
             }
         }
 

@@ -36,9 +36,9 @@ namespace CustomControls
         {
             get
             {
-                // int.Parse throws on empty or non-numeric text, and the byte cast keeps only the
-                // low 8 bits: 300 becomes 44 and -1 becomes 255.
-                byte[] ipAddressData = new byte[]{(byte)int.Parse(this.textBox1.Text), (byte)int.Parse(this.textBox2.Text), (byte)int.Parse(this.textBox3.Text), (byte)int.Parse(this.textBox4.Text)};
+                // byte.Parse throws FormatException on empty or non-numeric text, and
+                // OverflowException on a field above 255.
+                byte[] ipAddressData = new byte[]{byte.Parse(this.textBox1.Text), byte.Parse(this.textBox2.Text), byte.Parse(this.textBox3.Text), byte.Parse(this.textBox4.Text)};
                 return new IPAddress(ipAddressData);
             }
             set

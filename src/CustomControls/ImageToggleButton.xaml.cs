@@ -112,10 +112,11 @@ namespace CustomControls
             // Null or empty values skip the check, so an image can be cleared.
             if (string.IsNullOrEmpty(newValue)) return;
 
-            // The result is not used. The call only makes a bad value fail while the property is
-            // being set. new Uri accepts only an absolute URI, so a relative path throws from the
-            // setter. Any exception from GetResourceStream also goes out through the setter.
-            System.Windows.Application.GetResourceStream(new Uri(newValue));
+            // The stream is only closed again. The call only makes a bad value fail while the
+            // property is being set. new Uri accepts only an absolute URI, so a relative path throws
+            // from the setter. Any exception from GetResourceStream also goes out through the setter.
+            System.Windows.Resources.StreamResourceInfo sri = System.Windows.Application.GetResourceStream(new Uri(newValue));
+            if (sri != null) sri.Stream.Dispose();
         }
 
     }

@@ -252,7 +252,7 @@ namespace CustomControls
         
         #region methods
         /// <summary>
-        /// Looks up the resource stream of a newly assigned image path.
+        /// Looks up the resource stream of a newly assigned image path and closes it again.
         /// </summary>
         private static void ImageSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
@@ -270,6 +270,10 @@ namespace CustomControls
             // Uri(string) needs an absolute form, such as a pack URI. A relative path throws
             // UriFormatException while the property is being set.
             System.Windows.Resources.StreamResourceInfo sri = Application.GetResourceStream(new Uri(path));
+            if (sri != null)
+            {
+                sri.Stream.Dispose();
+            }
         }
         #endregion // methods
     }

@@ -84,7 +84,9 @@ namespace Utilities
                     string[] instances = subKey.GetSubKeyNames();
                     foreach (string instance in instances)
                     {
-                        byte[] edid = (byte[])subKey.OpenSubKey(instance + "\\Device Parameters").GetValue("EDID");
+                        RegistryKey parametersKey = subKey.OpenSubKey(instance + "\\Device Parameters");
+                        byte[] edid = (byte[])parametersKey.GetValue("EDID");
+                        parametersKey.Close();
                         if (edid == null)
                             continue;
 
@@ -103,6 +105,7 @@ namespace Utilities
                         // block the name stays "DISPLAY1:".
                         break;
                     }
+                    subKey.Close();
                     monitorNames.Add(name);
                 }
             }

@@ -11,11 +11,16 @@ namespace Utilities
     {
         /// <summary>
         /// Returns the DescriptionAttribute text of an enum member, or its name when there is none.
-        /// A value with no single named member, such as combined flags, makes GetField return null.
+        /// A value with no single named member, such as combined flags, has no field and gives its
+        /// ToString text.
         /// </summary>
         public static string GetDescription(Enum value)
         {
             FieldInfo fi = value.GetType().GetField(value.ToString());
+            if (fi == null)
+            {
+                return value.ToString();
+            }
 
             DescriptionAttribute attribute = fi.GetCustomAttributes(typeof(DescriptionAttribute), false).SingleOrDefault() as DescriptionAttribute;
 

@@ -78,12 +78,12 @@ namespace Utilities
             String[] memSizes = { "Bytes", "KB", "MB", "GB", "TB", "PB" };
             int i = 0;
             double dblSByte = sizeInBytes;
-            // Divides by 1024 per step: 1536 gives "1.5KB", 1023 stays "1,023Bytes", and negative
-            // sizes stay in Bytes.
+            // Divides by 1024 per step: 1536 gives "1.5KB", 1023 stays "1,023Bytes", 0 gives
+            // "0Bytes", and negative sizes stay in Bytes.
             for (; i < memSizes.Length && dblSByte >= 1024; dblSByte /= 1024, i++)
             {
             }
-            return String.Format("{0:#,#.#}{1}", dblSByte, memSizes[i]);
+            return String.Format("{0:#,0.#}{1}", dblSByte, memSizes[i]);
         }
 
         public static IPAddress LocalIPAddress()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ApplicationSettings;
 using Communications;
@@ -271,6 +272,31 @@ namespace CydeVik.Tests
 
                 Assert.True(detected.Wait(5000));
                 Assert.False(session.Client.Connection.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void ADeviceThatStopsAnsweringOnTheNetworkCannotCommunicate()
+        {
+            // A peer that takes the connection and never answers. The TCP server leaves
+            // MinTimeIntervalBetweenMessages at 0, and the timeouts must still count.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var peer = new TcpClient())
+            {
+                peer.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                var client = new FENDABEXClient(listener.AcceptTcpClient(), null);
+                try
+                {
+                    Assert.True(client.Connect());
+                    DeviceSession.WaitUntil(() => !client.UpdateModelID() && !client.CanCommunicate, "the timeouts to stop communication");
+                }
+                finally
+                {
+                    client.Disconnect();
+                    client.Dispose();
+                    listener.Stop();
+                }
             }
         }
     }

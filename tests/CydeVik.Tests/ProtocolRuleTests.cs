@@ -1,6 +1,7 @@
 using System.Linq;
 using Communications;
 using Connectivity;
+using Utilities;
 using Xunit;
 
 namespace CydeVik.Tests
@@ -99,7 +100,9 @@ namespace CydeVik.Tests
         [Fact]
         public void SelectionsAreClampedToTheProfile()
         {
-            // Before identification the client has the dummy profile: 16 inputs, no monitor.
+            // Before identification the client has the dummy profile: 16 inputs, no monitor. It
+            // is there again after the cached profiles are cleared.
+            FENDABEXProfileManager.Instance.ClearConfigs();
             FENDABEXClient client = new FENDABEXClient((Connection)null, null);
             client.SelectedOutChFlag = 0x3FFFF;
             Assert.Equal(0xFFFFUL, client.SelectedOutChFlag);
@@ -107,6 +110,13 @@ namespace CydeVik.Tests
             Assert.Equal(15, client.SelectedInputCh);
             client.SelectedInputCh = 16;
             Assert.Equal(-1, client.SelectedInputCh);
+        }
+
+        [Fact]
+        public void ErrorDescriptionsFallBackToTheValueText()
+        {
+            Assert.Equal("Communication failure", EnumHelper.GetDescription(DeviceErrorCode.CommunicationFailure));
+            Assert.Equal("7", EnumHelper.GetDescription((DeviceErrorCode)7));
         }
 
         [Theory]
