@@ -82,8 +82,17 @@ namespace ApplicationSettings
             Clients = new List<ClientInfo>();
         }
 
+        /// <summary>
+        /// Creates the target directory first, so the file can be written on first save.
+        /// </summary>
         public void Save(string filePathName)
         {
+            string directoryPath = System.IO.Path.GetDirectoryName(filePathName);
+
+            // A plain file name has no directory part and is saved in the current directory.
+            if (directoryPath.Length != 0 && ! System.IO.Directory.Exists(directoryPath))
+                System.IO.Directory.CreateDirectory(directoryPath);
+
             lock (LockObj)
             {
                 XmlHelper.XmlSerializeToFile<ClientSettings>(filePathName, this);

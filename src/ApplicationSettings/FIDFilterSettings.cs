@@ -87,8 +87,17 @@ namespace ApplicationSettings
                 Filter.Add(frameId);
         }
 
+        /// <summary>
+        /// Creates the target directory first, so the file can be written on first save.
+        /// </summary>
         public void Save(string filePathName)
         {
+            string directoryPath = System.IO.Path.GetDirectoryName(filePathName);
+
+            // A plain file name has no directory part and is saved in the current directory.
+            if (directoryPath.Length != 0 && ! System.IO.Directory.Exists(directoryPath))
+                System.IO.Directory.CreateDirectory(directoryPath);
+            
             Utilities.XmlHelper.XmlSerializeToFile<FIDFilterSettings>(filePathName, this);
         }
 

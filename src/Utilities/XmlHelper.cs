@@ -39,12 +39,6 @@ namespace Utilities
         /// <param name="obj">Object to serialize.</param>
         public static void XmlSerializeToFile<T>(string path, T obj)
         {
-            // The target directory is created first, so the file can be written on first save. A
-            // plain file name has no directory part and is saved in the current directory.
-            string directoryPath = Path.GetDirectoryName(path);
-            if (directoryPath.Length != 0 && !Directory.Exists(directoryPath))
-                Directory.CreateDirectory(directoryPath);
-
             var serializer = new XmlSerializer(typeof(T));
             // false overwrites an existing file instead of appending. Encoding.UTF8 writes a byte
             // order mark before the XML.
