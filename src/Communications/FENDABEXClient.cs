@@ -1938,6 +1938,7 @@ namespace Communications {
             if (IsConnectionSharingMode || (!IsConnectionSharingMode && IsBusy)) {
                 if (timeElapsed.TotalMilliseconds < (IsBusy ? 1000 : 10000)) return true;
 
+                bool isDeviceChanged = false;
                 try {
                     PhysicalAddress macAddress;
 
@@ -1945,11 +1946,13 @@ namespace Communications {
                     if (IsConnectionSharingMode && !macAddress.Equals(NetworkInfo.MacAddress)) {
                         OnModelChanged(this);
                         lastIdentificationCheckTime = DateTime.MinValue;
+                        isDeviceChanged = true;
                         return false;
                     }
                 }
                 finally {
-                    lastIdentificationCheckTime = DateTime.Now;
+                    // A different unit keeps the MinValue reset, so the next pass checks at once.
+                    if (!isDeviceChanged) lastIdentificationCheckTime = DateTime.Now;
                 }
             }
             return true;

@@ -74,17 +74,21 @@ namespace Utilities
                     // If it fails, d keeps the adapter's ID and the MONITOR check below skips it.
                     EnumDisplayDevices(d.DeviceName, 0, ref d, 0);
                     string[] str = d.DeviceID.Split('\\');
-                    if (str[0].ToUpper() != "MONITOR")
+                    if (str[0].ToUpper() != "MONITOR" || str.Length < 2)
                         continue;
 
                     RegistryKey rk = Registry.LocalMachine;
-                    // str[1] is the monitor's hardware ID. A missing key or short ID throws, which
-                    // ends the whole enumeration.
+                    // str[1] is the monitor's hardware ID. A monitor with a short ID or a missing key
+                    // is skipped, and the enumeration goes on with the next one.
                     RegistryKey subKey = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY\\" + str[1]);
+                    if (subKey == null)
+                        continue;
                     string[] instances = subKey.GetSubKeyNames();
                     foreach (string instance in instances)
                     {
                         RegistryKey parametersKey = subKey.OpenSubKey(instance + "\\Device Parameters");
+                        if (parametersKey == null)
+                            continue;
                         byte[] edid = (byte[])parametersKey.GetValue("EDID");
                         parametersKey.Close();
                         if (edid == null)
