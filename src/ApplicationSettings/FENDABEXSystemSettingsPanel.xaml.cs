@@ -109,7 +109,7 @@ namespace ApplicationSettings
             {
                 // Keeps the selection handler from clearing progress and querying the client while
                 // the list is rebuilt.
-                this.shouldIgnoreUpateTargetComboSelChange = true;
+                this.shouldIgnoreUpdateTargetComboSelChange = true;
                 if (client.Profile.IsPldUpdateSupported == true)
                 {
                     updateTargetCombo.ItemsSource = Enum.GetValues(typeof(SoftwareUpdateTarget));
@@ -127,7 +127,7 @@ namespace ApplicationSettings
             finally
             {
                 // Done in finally so the flag is reset even if reading the profile throws.
-                this.shouldIgnoreUpateTargetComboSelChange = false;
+                this.shouldIgnoreUpdateTargetComboSelChange = false;
             }
         }
 
@@ -212,11 +212,11 @@ namespace ApplicationSettings
             }
         }
 
-        private bool shouldIgnoreUpateTargetComboSelChange;
+        private bool shouldIgnoreUpdateTargetComboSelChange;
 
         private void UpdateTargetCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (shouldIgnoreUpateTargetComboSelChange)
+            if (shouldIgnoreUpdateTargetComboSelChange)
                 return;
 
             progressBar.Value = 0.0;

@@ -118,8 +118,8 @@ namespace ApplicationSettings
             foreach (UIElement child in this.filterPanel.Children)
             {
                 CheckBox checkBox = child as CheckBox;
-                int index = (int)checkBox.Tag;
-                checkBox.IsChecked = this.settings.Filter.Contains(index);
+                int frameId = (int)checkBox.Tag;
+                checkBox.IsChecked = this.settings.Filter.Contains(frameId);
             }
         }
     }

@@ -35,7 +35,7 @@ namespace ApplicationSettings
                 client.WorkingMode = WorkingMode.SystemSetup;
             }
 
-            client.UpdateSystemStatus(nofityChange: true);
+            client.UpdateSystemStatus(notifyChange: true);
 
             networkSetupPanel.SetClient(client);
             systemSetupPanel.SetClient(client);
@@ -121,7 +121,7 @@ namespace ApplicationSettings
 
                             client.WorkingMode = oldClient.WorkingMode;
 
-                            client.UpdateSystemStatus(nofityChange: true);
+                            client.UpdateSystemStatus(notifyChange: true);
 
                             networkSetupPanel.SetClient(this.client);
                             systemSetupPanel.SetClient(this.client);

@@ -482,7 +482,7 @@ namespace Communications {
             SysState = info.State;
             FrameId = info.FrameId;
             NetworkInfo = info.Network;
-            firmwareVersion = info.FirmwareVersoin;
+            firmwareVersion = info.FirmwareVersion;
             pldVersion = info.PldVersion;
             IsFanOn = info.IsFanOn;
 
@@ -553,7 +553,7 @@ namespace Communications {
 
             return true;
         }
-        public bool UpdateSystemStatus(bool nofityChange = true) {
+        public bool UpdateSystemStatus(bool notifyChange = true) {
             FENDABEXSystemInfo info;
             if (!SendGetSysInfoCommand(out info)) return false;
 
@@ -561,19 +561,19 @@ namespace Communications {
             NetworkInfo = info.Network;
             SaveOutputChannelInfo(info.Channels, false);
             
-            if (nofityChange)
+            if (notifyChange)
                 OnSettingsChanged(this, new ClientSettingsChangedEventArgs(ClientSettingsChangedEventArgs.Settings.All, null));
             return true;
         }
 
         
-        public bool UpdateNetworkSettingsStatus(bool nofityChange = true) {
+        public bool UpdateNetworkSettingsStatus(bool notifyChange = true) {
             FENDABEXNetworkInfo settings = new FENDABEXNetworkInfo();
             if (!SendGetNetworkInfoCommand(ref settings)) return false;
 
             NetworkInfo = settings;
 
-            if (nofityChange)
+            if (notifyChange)
                 OnSettingsChanged(this, new ClientSettingsChangedEventArgs(ClientSettingsChangedEventArgs.Settings.Network, settings));
             return true;
         }
@@ -645,14 +645,14 @@ namespace Communications {
         /// <summary>
         /// DIPSwitchSelection is taken from entry 0, which is also copied as format 0.
         /// </summary>
-        public bool UpdateOutputSettings(bool nofityChange = true) {
+        public bool UpdateOutputSettings(bool notifyChange = true) {
             int[] info;
             if (!SendGetOutputFormatCommand(out info)) return false;
 
             DIPSwitchSelection = info[0];
             Array.Copy(info, 0, outputFormats, 0, 16);
 
-            if (nofityChange) {
+            if (notifyChange) {
                 OnSettingsChanged(this, new ClientSettingsChangedEventArgs(ClientSettingsChangedEventArgs.Settings.OutputFormat, info));
             }
             return true;
@@ -664,8 +664,8 @@ namespace Communications {
         public bool SetOutputChannel(ulong outputChFlag, int inputCh) {
             if (!IsIdentified || !isActive || !CanCommunicate) return false;
 
-            ulong avoutChFlag = outputChFlag & Profile.AvailableOutChFlag;
-            if (avoutChFlag == 0uL) return false;
+            ulong availableOutChFlag = outputChFlag & Profile.AvailableOutChFlag;
+            if (availableOutChFlag == 0uL) return false;
             // DisconnectedInputChId is accepted as an input, to unroute outputs.
             if (inputCh != Profile.DisconnectedInputChId && inputCh >= Profile.NumOfChannels)
                 return false;
@@ -673,7 +673,7 @@ namespace Communications {
             // When every available output is selected, one SetAllChannel frame replaces the whole
             // map. Device outputs with a user channel get inputCh, the monitor output keeps its
             // current source, and all others are disconnected.
-            if (avoutChFlag == Profile.AvailableOutChFlag) {
+            if (availableOutChFlag == Profile.AvailableOutChFlag) {
 
                 byte[] channelArray = new byte[FENDABEXProfile.MaxChannels];
                 for (int i = 0; i < channelArray.Length; i++) {
@@ -697,12 +697,12 @@ namespace Communications {
                 // selects outputs 0 and 2.
                 List<byte> outputArray = new List<byte>();
                 for (int i = 0; i < profile.NumOfChannels; i++) {
-                    if ((avoutChFlag & 1uL << i) != 0) {
+                    if ((availableOutChFlag & 1uL << i) != 0) {
                         outputArray.Add((byte)i);
                     }
                 }
 
-                if (profile.IsMonitorOutputSupported && (avoutChFlag & (1uL << profile.MonitorOutChannelId)) != 0) {
+                if (profile.IsMonitorOutputSupported && (availableOutChFlag & (1uL << profile.MonitorOutChannelId)) != 0) {
                     outputArray.Add((byte)profile.MonitorOutChannelId);
                 }
 
@@ -849,7 +849,7 @@ namespace Communications {
             var handler = Identified;
             if (handler != null) handler(sender);
         }
-        private void OnModelChanged(object sender) {
+        private void OnDeviceIdChanged(object sender) {
             var handler = DeviceIdChanged;
             if (handler != null) handler(sender);
         }
@@ -878,17 +878,17 @@ namespace Communications {
             return CalcCheckSum(packet, 0, packet.DataLength - 1);
         }
         public static byte CalcCheckSum(Packet packet, int startIndex, int length) {
-            ulong calculCheckSum = 0;
+            ulong checkSum = 0;
             for (int i = 0; i < length; i++) {
-                calculCheckSum += packet[startIndex + i];
+                checkSum += packet[startIndex + i];
             }
             // Two's-complement negation of the byte sum, keeping the low byte, so that all bytes
             // of a frame including the checksum add up to 0 modulo 256. Example: bytes 6, 64, 1,
             // 255, 16 sum to 342, whose low byte is 86. The checksum is 256 - 86 = 170, and 342 +
             // 170 = 512.
-            calculCheckSum ^= ulong.MaxValue;
-            calculCheckSum += 1;
-            return (byte)calculCheckSum;
+            checkSum ^= ulong.MaxValue;
+            checkSum += 1;
+            return (byte)checkSum;
         }
 
         /// <summary>
@@ -1477,7 +1477,7 @@ namespace Communications {
 
             sysInfo.IsFanOn = packet[position++] == 1;
             sysInfo.PldVersion = new Version(0, (int)packet[position++], 0, 0);
-            sysInfo.FirmwareVersoin = new Version((int)packet[position++], (int)packet[position++], 0, 0);
+            sysInfo.FirmwareVersion = new Version((int)packet[position++], (int)packet[position++], 0, 0);
             // Outputs with no user channel, or past NumOfActualDevChannels, stay disconnected.
             for (int i = 0; i < FENDABEXProfile.MaxChannels; i++) {
                 sysInfo.Channels[i] = (byte)Profile.DisconnectedInputChId;
@@ -1944,7 +1944,7 @@ namespace Communications {
 
                     if (!SendGetMacAddressCommand(out macAddress)) return false;
                     if (IsConnectionSharingMode && !macAddress.Equals(NetworkInfo.MacAddress)) {
-                        OnModelChanged(this);
+                        OnDeviceIdChanged(this);
                         lastIdentificationCheckTime = DateTime.MinValue;
                         isDeviceChanged = true;
                         return false;

@@ -218,12 +218,12 @@ namespace Communications
             {
                 return devChId;
             }
-            var tmp = chIdRouteTable.Where(x => x.Value == devChId);
-            if (tmp.Count() == 0)
+            var matches = chIdRouteTable.Where(x => x.Value == devChId);
+            if (matches.Count() == 0)
             {
                 return -1;
             }
-            return tmp.First().Key;
+            return matches.First().Key;
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace Communications
     public sealed class FENDABEXProfileManager
     {
         private object syncObj = new object();
-        private System.Collections.Generic.Dictionary<int, FENDABEXProfile> configList = new System.Collections.Generic.Dictionary<int, FENDABEXProfile>();
+        private System.Collections.Generic.Dictionary<int, FENDABEXProfile> profiles = new System.Collections.Generic.Dictionary<int, FENDABEXProfile>();
         private const int DummyProfileModelId = 255;
         public FENDABEXProfileManager()
         {
@@ -52,7 +52,7 @@ namespace Communications
         {
             lock (this.syncObj)
             {
-                this.configList.Clear();
+                this.profiles.Clear();
             }
         }
 
@@ -63,10 +63,10 @@ namespace Communications
             lock (this.syncObj)
             {
                 FENDABEXProfile profile;
-                if (this.configList.TryGetValue(modelId, out profile) == false)
+                if (this.profiles.TryGetValue(modelId, out profile) == false)
                 {
                     profile = new FENDABEXProfile(modelId);
-                    this.configList.Add(modelId, profile);
+                    this.profiles.Add(modelId, profile);
                 }
                 return profile;
             }

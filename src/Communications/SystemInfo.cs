@@ -36,7 +36,7 @@ namespace Communications {
 
         public Nullable<SystemState> State { get; set; }
 
-        public Version FirmwareVersoin { get; set; }
+        public Version FirmwareVersion { get; set; }
         public Version PldVersion { get; set; }
 
         public bool IsFanOn { get; set; }

@@ -153,15 +153,15 @@ namespace Connectivity
         {
             var handler = PacketReceived;
             if (handler == null) return;
-            var invoke = handler.GetInvocationList();
-            if(invoke == null || invoke.Length == 0)
+            var delegates = handler.GetInvocationList();
+            if(delegates == null || delegates.Length == 0)
                 return;
-			if(invoke.Length == 1)
+			if(delegates.Length == 1)
 			{
 				handler.Invoke(sender, buffer, count);
 				return;
 			}
-			var enumerable = invoke.Cast<PacketReceivedDelegate>();
+			var enumerable = delegates.Cast<PacketReceivedDelegate>();
 			Parallel.ForEach(enumerable, 
 				delegate(PacketReceivedDelegate myEvent){ myEvent.Invoke(sender, buffer, count);});
 		}

@@ -106,12 +106,12 @@ namespace ControlPanels
 
         public void UpdateChannels(Communications.FENDABEXClient client)
         {
-            var converter2 = new UIHelpers.FENDABEXVideoChannelsToChannelStringConverter();
+            var converter = new UIHelpers.FENDABEXVideoChannelsToChannelStringConverter();
             for (var i = 0; i < channels.Length; i++)
             {
                 // Formatting uses the invariant culture, so channel strings do not vary with the
                 // user's locale.
-                this[i] = converter2.Convert(client.VideoChannels[i], typeof(string), null, System.Globalization.CultureInfo.InvariantCulture) as string;
+                this[i] = converter.Convert(client.VideoChannels[i], typeof(string), null, System.Globalization.CultureInfo.InvariantCulture) as string;
             }
         }
         #region INotifyPropertyChanged Members

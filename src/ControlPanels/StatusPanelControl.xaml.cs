@@ -238,12 +238,12 @@ namespace ControlPanels
 
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
-			ulong valueCast = (ulong)value;
+			ulong flags = (ulong)value;
 			byte parameterByte = (byte)parameter;
 			// Bit test, for example value 10 (binary 1010) with parameter 1 gives 10 & 2 = 2, so
 			// true, and parameter 0 gives false. The parameter must be a boxed byte. For ulong, C#
 			// uses only the low six bits of the shift count, so 64 acts like 0.
-			return ((valueCast & (1UL << parameterByte)) != 0);
+			return ((flags & (1UL << parameterByte)) != 0);
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

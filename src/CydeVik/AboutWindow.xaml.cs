@@ -32,7 +32,7 @@ namespace CydeVik
             DateTime modificationDate = File.GetLastWriteTime(Assembly.GetExecutingAssembly().Location);
              // With InvariantCulture the slashes stay literal. Under another culture, "/" in a
              // format becomes that culture's date separator.
-             this.releaseDataTextBlock.Text = string.Format("Release: {0}", modificationDate.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture));
+             this.releaseDateTextBlock.Text = string.Format("Release: {0}", modificationDate.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture));
         }
     }
 }

@@ -73,14 +73,14 @@ namespace Utilities
                     // The second call asks for the first monitor on this adapter and overwrites d.
                     // If it fails, d keeps the adapter's ID and the MONITOR check below skips it.
                     EnumDisplayDevices(d.DeviceName, 0, ref d, 0);
-                    string[] str = d.DeviceID.Split('\\');
-                    if (str[0].ToUpper() != "MONITOR" || str.Length < 2)
+                    string[] idParts = d.DeviceID.Split('\\');
+                    if (idParts[0].ToUpper() != "MONITOR" || idParts.Length < 2)
                         continue;
 
                     RegistryKey rk = Registry.LocalMachine;
-                    // str[1] is the monitor's hardware ID. A monitor with a short ID or a missing key
+                    // idParts[1] is the monitor's hardware ID. A monitor with a short ID or a missing key
                     // is skipped, and the enumeration goes on with the next one.
-                    RegistryKey subKey = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY\\" + str[1]);
+                    RegistryKey subKey = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY\\" + idParts[1]);
                     if (subKey == null)
                         continue;
                     string[] instances = subKey.GetSubKeyNames();
