@@ -45,7 +45,7 @@ namespace CustomControls
 
         public CustomWindow()
         {
-            // The style lives in the application resources (App.xaml merges WindowStyle.xaml).
+            // The style lives in the application resources (App.xaml merges WindowCustomBorderStyle.xaml).
             SetResourceReference(StyleProperty, "CustomWindowStyle");
             Loaded += new RoutedEventHandler(CustomWindow_Loaded);
         }
