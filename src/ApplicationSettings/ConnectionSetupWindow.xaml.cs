@@ -188,8 +188,7 @@ namespace ApplicationSettings
             this.serialPortCombo.Items.Clear();
 
             // Serial port name should be specified.
-            var serialPortArr = SerialPort.GetPortNames();
-            var serialPortList = serialPortArr.ToList();
+            var serialPortList = SerialPort.GetPortNames().ToList();
             // Names are sorted as plain strings, so COM10 comes before COM2.
             serialPortList.Sort();
 

@@ -67,9 +67,8 @@ namespace ApplicationSettings
                 {
                     monitorChannelCombo.Items.Add(i + 1);
                 }
-                // InputChId is zero-based, hence +1. The int cast is needed because a boxed value
-                // of another type would not equal the boxed int items.
-                monitorChannelCombo.SelectedItem = (int)client.VideoChannels[client.Profile.MonitorOutChannelId].InputChId + 1;
+                // InputChId is zero-based, hence +1.
+                monitorChannelCombo.SelectedItem = client.VideoChannels[client.Profile.MonitorOutChannelId].InputChId + 1;
             }
 
             // Fan Checkbox
@@ -194,7 +193,7 @@ namespace ApplicationSettings
                     {
                         if (client.Profile.IsMonitorOutputSupported)
                         {
-                            monitorChannel = (int)client.VideoChannels[client.Profile.MonitorOutChannelId].InputChId + 1;
+                            monitorChannel = client.VideoChannels[client.Profile.MonitorOutChannelId].InputChId + 1;
                         }
                         fanOn = client.IsFanOn;
                     }
@@ -543,7 +542,7 @@ namespace ApplicationSettings
                                 reconnected = true;
                             }
                             progress = 99;
-                            this.updateWorker.ReportProgress(progress, string.Format("Booting...", progress));
+                            this.updateWorker.ReportProgress(progress, "Booting...");
                         }
                         else if (stateInfo.State == SystemState.BootingCompleted)
                         {

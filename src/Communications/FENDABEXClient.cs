@@ -374,8 +374,7 @@ namespace Communications {
                 return true;
             if (client1.MacAddress == null || client2.MacAddress == null)
                 return false;
-            var result = client1.MacAddress.Equals(client2.MacAddress);
-            return result;
+            return client1.MacAddress.Equals(client2.MacAddress);
         }
 
         public static bool IsIdenticalFrameId(FENDABEXClient client1, FENDABEXClient client2) {
@@ -476,7 +475,7 @@ namespace Communications {
         /// </summary>
         public bool Identify(bool notify = true) {
             /** Identify the model. */
-            FENDABEXSystemInfo info = new FENDABEXSystemInfo();
+            FENDABEXSystemInfo info;
             if (!SendGetSysInfoCommand(out info)) return false;
 
             SysState = info.State;
@@ -930,9 +929,9 @@ namespace Communications {
         public static string TranslateUpdateErrorCode(byte result) {
             switch (result) {
                 case FENDABEXUpdateErrorCode.Success:
-                    return string.Format("Success");
+                    return "Success";
                 case FENDABEXUpdateErrorCode.NoUpdateFile:
-                    return string.Format("File does not exist.");
+                    return "File does not exist.";
 
                 default:
                     return string.Format("Failed. Error code {0}", result);
@@ -1295,7 +1294,7 @@ namespace Communications {
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.Update;
                 request[5] = (byte)(target == SoftwareUpdateTarget.PLD ? 2 : 1);
-                request[6] = (byte)0;
+                request[6] = 0;
                 request[request.DataLength - 1] = CalcCheckSum(request);
 
                 if (!SendMessage(request, true, 500, 0))
@@ -1320,7 +1319,7 @@ namespace Communications {
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.Update;
                 request[5] = (byte)(target == SoftwareUpdateTarget.PLD ? 2 : 1);
-                request[6] = (byte)1;
+                request[6] = 1;
                 request[request.DataLength - 1] = CalcCheckSum(request);
 
                 if (!SendMessage(request, true, 100, 0)) {
@@ -1476,8 +1475,8 @@ namespace Communications {
             position++;
 
             sysInfo.IsFanOn = packet[position++] == 1;
-            sysInfo.PldVersion = new Version(0, (int)packet[position++], 0, 0);
-            sysInfo.FirmwareVersion = new Version((int)packet[position++], (int)packet[position++], 0, 0);
+            sysInfo.PldVersion = new Version(0, packet[position++], 0, 0);
+            sysInfo.FirmwareVersion = new Version(packet[position++], packet[position++], 0, 0);
             // Outputs with no user channel, or past NumOfActualDevChannels, stay disconnected.
             for (int i = 0; i < FENDABEXProfile.MaxChannels; i++) {
                 sysInfo.Channels[i] = (byte)Profile.DisconnectedInputChId;
@@ -1540,7 +1539,7 @@ namespace Communications {
                 packet[4] != LastSentMessage[4])
                 return false;
 
-            (LastSentMessage as SendPacket).Param = (object)packet[5];
+            (LastSentMessage as SendPacket).Param = packet[5];
             ResponseWaitEvent.Set();
 
             return true;
@@ -1768,19 +1767,19 @@ namespace Communications {
 
             var info = new UpdateInfo();
             info.errorCode = packet[5];
-            if (info.errorCode == 0) {
+            if (info.errorCode == FENDABEXUpdateErrorCode.Success) {
                 if (LastSentMessage[5] == 2) {
-                    info.version = new Version(0, (int)packet[6], 0, 0);
+                    info.version = new Version(0, packet[6], 0, 0);
                 }
                 else {
-                    info.version = new Version((int)packet[6], (int)packet[7], 0, 0);
+                    info.version = new Version(packet[6], packet[7], 0, 0);
                 }
             }
-            else if (info.errorCode == 1) {
+            else if (info.errorCode == FENDABEXUpdateErrorCode.NoUpdateFile) {
                 info.version = null;
             }
 
-            (LastSentMessage as SendPacket).Param = (object)info;
+            (LastSentMessage as SendPacket).Param = info;
 
             ResponseWaitEvent.Set();
 
@@ -1935,7 +1934,7 @@ namespace Communications {
         /// </summary>
         private bool CheckDeviceID() {
             var timeElapsed = (DateTime.Now - lastIdentificationCheckTime);
-            if (IsConnectionSharingMode || (!IsConnectionSharingMode && IsBusy)) {
+            if (IsConnectionSharingMode || IsBusy) {
                 if (timeElapsed.TotalMilliseconds < (IsBusy ? 1000 : 10000)) return true;
 
                 bool isDeviceChanged = false;
@@ -1988,9 +1987,9 @@ namespace Communications {
                     if ((info.AdditionalData & 0x02) != 0) statusChangedFlag |= StatusChangedFlag.Input;
                     if ((info.AdditionalData & 0x04) != 0) statusChangedFlag |= StatusChangedFlag.Output;
 
-                    UpdateReferenceSignalState((info.AdditionalData2 & 0x02) != 0 ? true : false);
+                    UpdateReferenceSignalState((info.AdditionalData2 & 0x02) != 0);
                     byte frontLockState = (byte)(info.AdditionalData2 & 0x0c);
-                    UpdateFrontLockState(frontLockState != 0x00 ? true : false, (frontLockState & 0x08) != 0x00 ? true : false);
+                    UpdateFrontLockState(frontLockState != 0x00, (frontLockState & 0x08) != 0x00);
 
                     if (statusChangedFlag == StatusChangedFlag.NoChange) return true;
                 }

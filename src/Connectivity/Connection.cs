@@ -161,8 +161,7 @@ namespace Connectivity
 				handler.Invoke(sender, buffer, count);
 				return;
 			}
-			var enumerable = delegates.Cast<PacketReceivedDelegate>();
-			Parallel.ForEach(enumerable, 
+			Parallel.ForEach(delegates.Cast<PacketReceivedDelegate>(), 
 				delegate(PacketReceivedDelegate myEvent){ myEvent.Invoke(sender, buffer, count);});
 		}
 		#endregion

@@ -179,9 +179,7 @@ namespace CustomControls
                 // OnSystemMenuAbout.
                 AppendMenu(hMenu, MF_SEPARATOR, 0, string.Empty);
 
-                string fmtStr = "About {0}";
-                string about = string.Format(fmtStr, Title);
-                AppendMenu(hMenu, MF_STRING, IDM_ABOUT, about);
+                AppendMenu(hMenu, MF_STRING, IDM_ABOUT, string.Format("About {0}", Title));
             }
         }
 

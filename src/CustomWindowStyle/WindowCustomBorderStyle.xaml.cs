@@ -288,13 +288,12 @@ namespace CustomWindowStyle
                 return;
             }
             POINT p;
-            p = new POINT();
             GetCursorPos(out p);
             IntPtr hWnd = new WindowInteropHelper(window).Handle;
             // lParam packs X into the low 16 bits and Y into the high 16 bits. Example: X=300 and
             // Y=200 give 300 | (200 << 16) = 13107500. X is masked, so a negative X does not fill
             // the Y half with sign bits.
-            int result = PostMessage(hWnd, WM_SYSTEMMENU, 0, (p.X & 0xFFFF) | (p.Y << 16));
+            PostMessage(hWnd, WM_SYSTEMMENU, 0, (p.X & 0xFFFF) | (p.Y << 16));
         }
 
         #endregion

@@ -77,10 +77,9 @@ namespace Utilities
                     if (idParts[0].ToUpper() != "MONITOR" || idParts.Length < 2)
                         continue;
 
-                    RegistryKey rk = Registry.LocalMachine;
                     // idParts[1] is the monitor's hardware ID. A monitor with a short ID or a missing key
                     // is skipped, and the enumeration goes on with the next one.
-                    RegistryKey subKey = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY\\" + idParts[1]);
+                    RegistryKey subKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY\\" + idParts[1]);
                     if (subKey == null)
                         continue;
                     string[] instances = subKey.GetSubKeyNames();

@@ -42,8 +42,7 @@ namespace Utilities
         //~Extended Double '=' Primitive
         public static bool IsNearlyEqualTo(this double value1, double value2)
         {
-            bool res = (CompareDoubleTo(value1, value2) == 0) ? true : false;
-            return res;
+            return CompareDoubleTo(value1, value2) == 0;
         }
 
         //~Extended <=,>= Comparison for Generic Types Restricted to Primitives

@@ -122,11 +122,11 @@ namespace Utilities
                 ms.Close();
                 // GetBuffer returns the whole internal buffer, including unused bytes past the
                 // written length, and the UTF-8 setting puts a byte order mark before the XML. The
-                // two Substring calls drop both: everything before the first '<' (char 60) and
-                // after the last '>' (char 62).
+                // two Substring calls drop both: everything before the first '<' and after the
+                // last '>'.
                 xmlString = Encoding.UTF8.GetString(ms.GetBuffer());
-                xmlString = xmlString.Substring(xmlString.IndexOf(Convert.ToChar(60)));
-                xmlString = xmlString.Substring(0, xmlString.LastIndexOf(Convert.ToChar(62)) + 1);
+                xmlString = xmlString.Substring(xmlString.IndexOf('<'));
+                xmlString = xmlString.Substring(0, xmlString.LastIndexOf('>') + 1);
             }
 
             return xmlString;
