@@ -290,7 +290,7 @@ namespace ApplicationSettings
                 MessageBox.Show(window, "Failed to get update file version.", "Update", MessageBoxButton.OK, MessageBoxImage.Information);
                 return false;
             }
-            else if (updateInfo.errorCode != 0)
+            else if (updateInfo.errorCode != FENDABEXUpdateErrorCode.Success)
             {
                 MessageBox.Show(window, FENDABEXClient.TranslateUpdateErrorCode(updateInfo.errorCode), "Update", MessageBoxButton.OK, MessageBoxImage.Information);
                 return false;

@@ -147,9 +147,9 @@ namespace Communications {
         /// Indexed by output, including the monitor output. Entries stay null until Identify fills
         /// them.
         /// </summary>
-        private FENDABEXVideoChannels[] videoChannels = new FENDABEXVideoChannels[17];
+        private FENDABEXVideoChannels[] videoChannels = new FENDABEXVideoChannels[FENDABEXProfile.MaxOutputs];
 
-        private FENDABEXSignalInfo[] inputSignalInfo = new FENDABEXSignalInfo[16];
+        private FENDABEXSignalInfo[] inputSignalInfo = new FENDABEXSignalInfo[FENDABEXProfile.MaxChannels];
         private ulong selectedOutChFlag;
         private int selectedInputCh = -1;
         #endregion
@@ -823,7 +823,7 @@ namespace Communications {
         /// </summary>
         private void SaveOutputChannelInfo(byte[] channels, bool notifyChange = true) {
             bool hasChange = false;
-            for (int i = 0; i < 17; i++) {
+            for (int i = 0; i < FENDABEXProfile.MaxOutputs; i++) {
                 if (VideoChannels[i].IsSupported) {
                     int ch;
                     if (channels[i] < Profile.NumOfChannels) {
@@ -891,22 +891,22 @@ namespace Communications {
         }
 
         /// <summary>
-        /// Feeds one received byte into the pool. Frame layout: [0] total length, [1] the constant
-        /// 64, [2] message ID, [3] frame ID, [4] command or ack code, then payload, and the
+        /// Feeds one received byte into the pool. Frame layout: [0] total length, [1] the group
+        /// ID 64, [2] message ID, [3] frame ID, [4] command or ack code, then payload, and the
         /// checksum as the last byte. Returns false when the byte was discarded and the pool
         /// emptied, true otherwise. IsValid is set once a whole frame passes its checksum.
         /// </summary>
         public static bool ParsePacket(PacketPool packetPool, byte data) {
             // The first byte is the frame length and must be 6 to 64. A full pool is emptied
             // rather than overrun.
-            if (packetPool.IsFull || (packetPool.CurrentPosition == 0 && (data < 6 || data > MaxReceiveMessageSize))) {
+            if (packetPool.IsFull || (packetPool.CurrentPosition == 0 && (data < MinReceiveMessageSize || data > MaxReceiveMessageSize))) {
                 packetPool.Empty();
                 return false;
             }
             /** If data[1] is not 64, discard error frames. */
-            if (packetPool.CurrentPosition == 1 && data != MaxReceiveMessageSize) {
+            if (packetPool.CurrentPosition == 1 && data != FENDABEXCommandGroupId) {
                 packetPool.Empty();
-                if (data < 6 || data > MaxReceiveMessageSize) return false;
+                if (data < MinReceiveMessageSize || data > MaxReceiveMessageSize) return false;
             }
 
             // Completion is checked after every push: the frame ends when its byte count equals
@@ -952,7 +952,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetSysInfoReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetSysInfo;
@@ -974,7 +974,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetModelIdReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetModelId;
@@ -995,7 +995,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetMacAddressReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetMacAddress;
@@ -1022,7 +1022,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetStatusReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetStatus;
@@ -1041,7 +1041,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetInputSignalInfoReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetInputSignalInfo;
@@ -1061,7 +1061,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetOutputChannelInfoReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetOutputChannelInfo;
@@ -1084,7 +1084,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetNetworkInfoReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetNetworkInfo;
@@ -1113,7 +1113,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6 + channelInfo.Length);
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetAllChannel;
@@ -1140,7 +1140,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6 + outChannels.Length * 2);
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetChannel;
@@ -1171,7 +1171,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6 + outChannels.Length * 2);
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetChannel;
@@ -1197,7 +1197,7 @@ namespace Communications {
                 request.ReplyHandler = DefaultReplyMessageHandler;
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetSystemSettings;
@@ -1217,7 +1217,7 @@ namespace Communications {
                 request.ReplyHandler = DefaultReplyMessageHandler;
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetFrontLockState;
@@ -1241,7 +1241,7 @@ namespace Communications {
                 request.ReplyHandler = DefaultReplyMessageHandler;
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetNetworkSettings;
@@ -1266,7 +1266,7 @@ namespace Communications {
                 request.ReplyHandler = DefaultReplyMessageHandler;
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetServerSettings;
@@ -1289,7 +1289,7 @@ namespace Communications {
                 request.ReplyHandler = OnStartPldFirmwareUpdateReplyReceived;
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.Update;
@@ -1314,7 +1314,7 @@ namespace Communications {
                 request.ReplyHandler = OnStartPldFirmwareUpdateReplyReceived;
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.Update;
@@ -1340,7 +1340,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6);
                 request.ReplyHandler = OnGetOutputFormatReplyReceived;
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.GetOutputFormat;
@@ -1366,7 +1366,7 @@ namespace Communications {
                 SendPacket request = new SendPacket(6 + 2);
 
                 request[0] = (byte)request.DataLength;
-                request[1] = MaxReceiveMessageSize;
+                request[1] = FENDABEXCommandGroupId;
                 request[2] = (byte)commHelper.NextMessageId;
                 request[3] = SendFrameIdValue;
                 request[4] = (byte)ControlCommands.SetOutputFormat;
@@ -1631,11 +1631,11 @@ namespace Communications {
 
 
 
-            var signalInfos = new FENDABEXSignalInfo[16];
+            var signalInfos = new FENDABEXSignalInfo[FENDABEXProfile.MaxChannels];
             int length = Math.Min(Profile.NumOfActualDevChannels, infoSize);
 
             // Inputs the device does not report stay NoSignal with no type.
-            for (int i = 0; i < 16; i++) {
+            for (int i = 0; i < FENDABEXProfile.MaxChannels; i++) {
                 signalInfos[i].State = VideoSignalState.NoSignal;
                 signalInfos[i].SignalType = null;
             }

@@ -32,7 +32,7 @@ namespace Communications
         /// A single 2048-capacity reassembly buffer, shared by every frame id. It persists between
         /// reads, so a packet can span several receive calls.
         /// </summary>
-        private PacketPool packetPool = new PacketPool(2048);
+        private PacketPool packetPool = new PacketPool(FENDABEXClient.DefaultPacketPoolSize);
         private FENDABEXCommHelper clientCommHelper = new FENDABEXCommHelper(FENDABEXClient.MaxClients);
         
         #endregion // fields

@@ -22,9 +22,9 @@ namespace Communications {
 
         #region Properties
         public FENDABEXSystemInfo() {
-            // Channels always has 17 entries. The private setter stops the array being replaced,
+            // Channels always has MaxOutputs entries. The private setter stops the array being replaced,
             // but its elements can still be written.
-            Channels = new byte[17];
+            Channels = new byte[FENDABEXProfile.MaxOutputs];
         }
 
         public byte FrameId { get; set; }
