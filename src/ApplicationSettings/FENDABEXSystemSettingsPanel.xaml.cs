@@ -17,12 +17,12 @@ namespace ApplicationSettings
     /// </summary>
     public partial class FENDABEXSystemSettingsPanel : UserControl
     {
+        private FENDABEXClient client;
+        private BackgroundWorker updateWorker = new BackgroundWorker();
         /// <summary>
         /// Starts true, so a first SetEnable(true) changes nothing and only SetEnable(false)
         /// disables the controls.
         /// </summary>
-        private FENDABEXClient client;
-        private BackgroundWorker updateWorker = new BackgroundWorker();
         private bool isEnabled = true;
 
 

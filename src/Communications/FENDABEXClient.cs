@@ -1286,7 +1286,7 @@ namespace Communications {
         public bool SendGetUpdateFileVersionCommand(SoftwareUpdateTarget target, ref UpdateInfo info) {
             lock (Connection.LockObj) {
                 SendPacket request = new SendPacket(6 + 3);
-                request.ReplyHandler = OnStartPldFirmwareUpdateReplyReceived;
+                request.ReplyHandler = OnUpdateReplyReceived;
 
                 request[0] = (byte)request.DataLength;
                 request[1] = FENDABEXCommandGroupId;
@@ -1311,7 +1311,7 @@ namespace Communications {
         public bool SendStartUpdateCommand(SoftwareUpdateTarget target, out byte result) {
             lock (Connection.LockObj) {
                 SendPacket request = new SendPacket(6 + 3);
-                request.ReplyHandler = OnStartPldFirmwareUpdateReplyReceived;
+                request.ReplyHandler = OnUpdateReplyReceived;
 
                 request[0] = (byte)request.DataLength;
                 request[1] = FENDABEXCommandGroupId;
@@ -1644,15 +1644,15 @@ namespace Communications {
                 var chId = Profile.ConvertChIdDeviceToUser(i);
 
                 if (chId >= 0) {
-                    var data0 = packet[5 + i];
-                    if (data0 == 255) {
+                    var signalByte = packet[5 + i];
+                    if (signalByte == 255) {
                         signalInfos[chId].State = VideoSignalState.NoSignal;
                         signalInfos[chId].SignalType = null;
                     }
                     else {
                         signalInfos[chId].State = VideoSignalState.HasSignal;
-                        if (Enum.IsDefined(typeof(VideoSignalType), data0)) {
-                            signalInfos[chId].SignalType = (VideoSignalType)data0;
+                        if (Enum.IsDefined(typeof(VideoSignalType), signalByte)) {
+                            signalInfos[chId].SignalType = (VideoSignalType)signalByte;
                         }
                         else {
                             // Unknown signals are treated as 3G.
@@ -1753,7 +1753,7 @@ namespace Communications {
         /// version: PLD replies hold one byte at [6], firmware replies hold major and minor at [6]
         /// and [7]. The target is read back from [5] of the request, where 2 means PLD.
         /// </summary>
-        private bool OnStartPldFirmwareUpdateReplyReceived(object data) {
+        private bool OnUpdateReplyReceived(object data) {
             Packet packet = data as Packet;
 
             if (FrameId == null) return false;

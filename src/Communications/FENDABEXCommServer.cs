@@ -191,7 +191,7 @@ namespace Communications
                     if (duplicatedClients.Count() != 0)
                     {
                         FENDABEXClient duplicatedClient = duplicatedClients.First();
-                        // Unregsiter it before deleting...
+                        // Unregister it before deleting...
                         ControlCenter.Instance.UnregisterClient(duplicatedClient);
                         // SystemSetupLock is taken while SyncRoot is held. Taking the two in the
                         // opposite order elsewhere could deadlock.

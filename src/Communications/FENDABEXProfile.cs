@@ -9,11 +9,11 @@ namespace Communications
     /// </summary>
     public sealed class FENDABEXProfile
     {
+        public const int MaxChannels = 16;
         /// <summary>
         /// One slot more than MaxChannels, sized for videoPortInfo; Initialize writes only indexes
         /// below MaxChannels plus the monitor CH ID.
         /// </summary>
-        public const int MaxChannels = 16;
         public const int MaxOutputs = MaxChannels + 1;
 
         #region Member Variables

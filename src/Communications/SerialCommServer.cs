@@ -53,7 +53,7 @@ namespace Communications
         #endregion // properties
 
         #region methods
-        #region IBRSCommServer implementation
+        #region FENDABEXCommServer implementation
 
         public override void StartService()
         {
@@ -267,7 +267,7 @@ namespace Communications
             });    
         }
         
-        #endregion // IBRSCommServer implementation
+        #endregion // FENDABEXCommServer implementation
 
         #region main method for connection
         protected void OnMessageReceived(Packet packet) 

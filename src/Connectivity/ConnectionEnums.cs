@@ -1,6 +1,3 @@
-using System.Threading;
-using Utilities;
-
 namespace Connectivity
 {
     /// <summary>
